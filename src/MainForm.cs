@@ -11,7 +11,7 @@ namespace MpvNet.Windows.WinForms
         {
             Text = "Quadero";
             BackColor = Color.Black;
-            ClientSize = new Size(960, 540);
+            ClientSize = new Size(1024, 640);
             var home = new QuaderoHomeOverlay();
             home.Attach(this);
             Global.Player.Init(Handle, idle => BeginInvoke(idle ? (Action)home.ShowIdle : home.HideIdle));
