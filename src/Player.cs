@@ -61,13 +61,15 @@ namespace MpvNet
         public void LoadFiles(string[] files, bool play, bool append)
         {
             var recent = Global.App.Settings.RecentFiles;
-            for (int i = 0; i < files.Length; i++)
+            foreach (var file in files)
             {
-                mpv_command(_ctx, new[] { "loadfile", files[i], i == 0 && !append ? "replace" : play ? "append-play" : "append", null });
-                recent.Remove(files[i]);
-                recent.Insert(0, files[i]);
+                recent.Remove(file);
+                recent.Insert(0, file);
             }
+            // saved before mpv starts its video output, which may close fd 0 (see Init)
             Global.App.Settings.Save();
+            for (int i = 0; i < files.Length; i++)
+                mpv_command(_ctx, new[] { "loadfile", files[i], i == 0 && !append ? "replace" : play ? "append-play" : "append", null });
         }
 
         /// <summary>Quits mpv and waits until it is gone, so that the program can exit.</summary>
