@@ -18,20 +18,21 @@ namespace MpvNet
         /// <summary>Answers the latest version as plain text; by default the stand-in in stubs/update-server.</summary>
         public string UpdateUrl { get; set; } = "http://127.0.0.1:8765/version";
 
+        static readonly XmlSerializer Serializer = new XmlSerializer(typeof(AppSettings));
         static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Quadero", "settings.xml");
 
         internal static AppSettings Load()
         {
             if (!File.Exists(FilePath)) return new AppSettings();
             using (var stream = File.OpenRead(FilePath))
-                return (AppSettings)new XmlSerializer(typeof(AppSettings)).Deserialize(stream);
+                return (AppSettings)Serializer.Deserialize(stream);
         }
 
         public void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             using (var stream = File.Create(FilePath))
-                new XmlSerializer(typeof(AppSettings)).Serialize(stream, this);
+                Serializer.Serialize(stream, this);
         }
     }
 }
