@@ -211,7 +211,11 @@ namespace MpvNet.Windows.WinForms
 
         void RebuildRecent()
         {
+            // The old header and links are disposed with their fonts, so a rebuild frees their
+            // handles instead of leaving them behind.
+            var old = _recent.Controls.Cast<Control>().ToArray();
             _recent.Controls.Clear();
+            foreach (var c in old) { c.Font.Dispose(); c.Dispose(); }
             var recent = Global.App.Settings.RecentFiles;
             if (recent == null || recent.Count == 0) return;
             var header = new Label { AutoSize = true, Text = "最近播放", ForeColor = Dim, BackColor = Stage,
