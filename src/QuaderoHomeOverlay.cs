@@ -189,8 +189,7 @@ namespace MpvNet.Windows.WinForms
             // ClientRectangle is in host client coordinates, but this is a separate top-level
             // form, so its bounds must be in screen coordinates to cover only the host's client
             // area.
-            var r = _host.RectangleToScreen(_host.ClientRectangle);
-            Bounds = r;
+            Bounds = _host.RectangleToScreen(_host.ClientRectangle);
         }
 
         void LayoutIdle()
@@ -260,11 +259,10 @@ namespace MpvNet.Windows.WinForms
             // one brass rule under the primary action
             using (var pen = new Pen(Brass, 1f))
             {
-                int x = _open.Left;
                 // Drawn 4 px above the link's bottom, so it lands near the text baseline area. It
                 // relies on _open being positioned by LayoutIdle first.
                 int y = _open.Bottom - 4;
-                e.Graphics.DrawLine(pen, x, y, _open.Right, y);
+                e.Graphics.DrawLine(pen, _open.Left, y, _open.Right, y);
             }
         }
     }
