@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -14,7 +13,7 @@ namespace MpvNet.Windows.WinForms
             ClientSize = new Size(1024, 640);
             var home = new QuaderoHomeOverlay();
             home.Attach(this);
-            Global.Player.Init(Handle, idle => BeginInvoke(idle ? (Action)home.ShowIdle : home.HideIdle));
+            Global.Player.Init(Handle, idle => BeginInvoke(idle ? home.ShowIdle : home.HideIdle));
             FormClosed += delegate { Global.Player.Destroy(); };
         }
     }
